@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
-using static Ixvotor.Core.Communicate.PatternIterator.PatternIteratorChangeEventArgs;
 using static DotNetty.Common.Utilities.TaskEx;
 
 namespace Ixvotor.Core.Communicate.Dump

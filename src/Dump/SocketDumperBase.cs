@@ -1,7 +1,6 @@
 using DotNetty.Buffers;
 using System;
 using System.Collections.Generic;
-using static Ixvotor.Core.Communicate.PatternIterator.PatternIteratorChangeEventArgs;
 
 namespace Ixvotor.Core.Communicate.Dump
 {
