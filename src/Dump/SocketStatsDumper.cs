@@ -17,9 +17,7 @@ namespace Ixvotor.Core.Communicate.Dump
         private class Statistics
         {
             /// <summary>
-            /// All values are in Stopwatch ticks but are read through the TimeSpan tick
-            /// constructor, so the shown durations assume the Stopwatch frequency equals 10,000,000
-            /// ticks per second.
+            /// Elapsed values are kept in TimeSpan ticks, whatever the Stopwatch frequency.
             /// </summary>
             private long _StatgeTimestamp;
             private long _StageTotalElapsed;
@@ -56,7 +54,7 @@ namespace Ixvotor.Core.Communicate.Dump
 
             public void StopStageStopwatch()
             {
-                var ticks = Stopwatch.GetTimestamp() - _StatgeTimestamp;
+                var ticks = Stopwatch.GetElapsedTime(_StatgeTimestamp).Ticks;
                 _StageTotalElapsed += ticks;
             }
 
@@ -72,7 +70,7 @@ namespace Ixvotor.Core.Communicate.Dump
 
             public void StopSocketStopwatch()
             {
-                var ticks = Stopwatch.GetTimestamp() - _SocketTimestamp;
+                var ticks = Stopwatch.GetElapsedTime(_SocketTimestamp).Ticks;
                 _SocketTotalElapsed += ticks;
                 if (ticks < _SocketMinElapsed)
                 {
