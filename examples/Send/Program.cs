@@ -1,6 +1,7 @@
 // Sends hex commands over one link and prints each reply in hex.
 // dotnet run --project examples/Send -- tcp|udp <ip> <port> <hex command>... [--monitor] [--dump <folder>]
 // dotnet run --project examples/Send -- pcie <hex command>... [--monitor] [--dump <folder>]   (on the stand-in board)
+// dotnet run --project examples/Send -- tftp get|put <ip> <port> <remote file> <local file>
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +11,17 @@ using Ixvotor.Core.Communicate;
 using Ixvotor.Core.Communicate.Dump;
 using Ixvotor.Core.Communicate.PCIE;
 using Ixvotor.Core.Communicate.Tcp;
+using Ixvotor.Core.Communicate.Tftp;
 using Ixvotor.Core.Communicate.Udp;
+
+if (args.Length == 6 && args[0] == "tftp" && (args[1] == "get" || args[1] == "put"))
+{
+    var tftp = new TftpClientChannel(args[2], int.Parse(args[3]));
+    tftp.Progress += (s, e) => Console.WriteLine($"{e.TransferredBytes} of {e.TotalBytes?.ToString() ?? "?"} bytes");
+    tftp.Error += (s, e) => Console.Error.WriteLine(e.Message);
+    var moved = args[1] == "get" ? tftp.Download(args[4], args[5]) : tftp.Upload(args[4], args[5]);
+    return moved ? 0 : 1;
+}
 
 var list = args.ToList();
 var monitor = list.Remove("--monitor");
@@ -26,7 +37,7 @@ var mode = list.FirstOrDefault();
 var firstCommand = mode == "pcie" ? 1 : 3;
 if (!new[] { "tcp", "udp", "pcie" }.Contains(mode) || list.Count <= firstCommand)
 {
-    Console.Error.WriteLine("usage: Send tcp|udp <ip> <port> <hex command>... | pcie <hex command>... [--monitor] [--dump <folder>]");
+    Console.Error.WriteLine("usage: Send tcp|udp <ip> <port> <hex command>... | pcie <hex command>... [--monitor] [--dump <folder>] | tftp get|put <ip> <port> <remote file> <local file>");
     return 2;
 }
 

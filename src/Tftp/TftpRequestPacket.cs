@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 
 namespace Ixvotor.Core.Communicate.Tftp
 {
@@ -27,29 +26,11 @@ namespace Ixvotor.Core.Communicate.Tftp
         {
         }
 
-        public override byte[] GetBytes()
+        protected override void WriteBody(Stream stream)
         {
-            using var stream = new MemoryStream();
-            stream.WriteByte(0);
-            stream.WriteByte((byte)OpCode);
             WriteString(stream, FileName);
             WriteString(stream, Mode.ToString());
-            foreach (var option in Options ?? new Dictionary<string, string>())
-            {
-                WriteString(stream, option.Key);
-                WriteString(stream, option.Value);
-            }
-            return stream.ToArray();
-        }
-
-        /// <summary>
-        /// ASCII text with its terminating zero byte.
-        /// </summary>
-        protected static void WriteString(Stream stream, string text)
-        {
-            var bytes = Encoding.ASCII.GetBytes(text);
-            stream.Write(bytes, 0, bytes.Length);
-            stream.WriteByte(0);
+            WriteOptions(stream, Options);
         }
     }
 }
