@@ -12,7 +12,6 @@ namespace Ixvotor.Core.Communicate.Tests
 {
     public class DumpTests : IDisposable
     {
-        private static readonly byte[] Command = { 0x0E, 0x0B, 0x01, 0x02 };
         private readonly DeviceServer _Device = new DeviceServer();
         private readonly string _Folder = Path.Combine(Path.GetTempPath(), "dump-" + Guid.NewGuid().ToString("N"));
 
@@ -44,7 +43,7 @@ namespace Ixvotor.Core.Communicate.Tests
             {
                 channel.StageChanged(CommunicateStage.Connect);
                 client.Connect();
-                client.Send(Command);
+                client.Send(LinkTests.Command);
                 channel.StageChanged(CommunicateStage.Loop);
                 client.Send(new byte[] { 0x05 });
             }
@@ -65,8 +64,8 @@ namespace Ixvotor.Core.Communicate.Tests
             config.SocketDumper = dumper;
             using var client = new UdpClient(config);
             client.Connect();
-            client.Send(Command);
-            Assert.Equal(new[] { Command, Command }, dumper.ReadCache());
+            client.Send(LinkTests.Command);
+            Assert.Equal(new[] { LinkTests.Command, LinkTests.Command }, dumper.ReadCache());
         }
 
         [Fact]
@@ -79,8 +78,8 @@ namespace Ixvotor.Core.Communicate.Tests
             using var client = new TCPClient(config);
             client.Connect();
             channel.StageChanged(CommunicateStage.Loop);
-            client.Send(Command);
-            client.Send(Command);
+            client.Send(LinkTests.Command);
+            client.Send(LinkTests.Command);
             Thread.Sleep(100);
             channel.StageChanged(CommunicateStage.Completed);
 

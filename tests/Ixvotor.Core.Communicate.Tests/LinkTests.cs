@@ -14,7 +14,7 @@ namespace Ixvotor.Core.Communicate.Tests
     /// </summary>
     public class LinkTests : IDisposable
     {
-        private static readonly byte[] Command = { 0x0E, 0x0B, 0x01, 0x02 };
+        internal static readonly byte[] Command = { 0x0E, 0x0B, 0x01, 0x02 };
         private readonly DeviceServer _Device = new DeviceServer();
 
         internal static CommunicateConfig Config(int port) => new CommunicateConfig

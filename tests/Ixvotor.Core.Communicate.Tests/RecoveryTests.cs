@@ -13,7 +13,6 @@ namespace Ixvotor.Core.Communicate.Tests
     /// </summary>
     public class RecoveryTests
     {
-        private static readonly byte[] Command = { 0x0E, 0x0B, 0x01, 0x02 };
 
         private static (List<byte[]> replies, Exception error, ScriptedPeer peer) Run(bool tcp, Action<CommunicateConfig> setup,
             Func<uint, byte[], int, byte[]> script, params byte[][] commands)
@@ -41,7 +40,7 @@ namespace Ixvotor.Core.Communicate.Tests
         [Fact]
         public void TcpStatusAndSequenceErrors()
         {
-            var crc = Run(true, c => c.CrcErrorResendCount = 2, (seq, cmd, n) => DeviceLink.TcpReply(seq, false, new byte[0]), Command);
+            var crc = Run(true, c => c.CrcErrorResendCount = 2, (seq, cmd, n) => DeviceLink.TcpReply(seq, false, new byte[0]), LinkTests.Command);
             Assert.IsType<CrcErrorException>(crc.error);
             Assert.Equal(3, crc.peer.Requests);
 
@@ -50,11 +49,11 @@ namespace Ixvotor.Core.Communicate.Tests
                 var reply = DeviceLink.TcpReply(seq, true, cmd);
                 reply[9] = 0x02;
                 return reply;
-            }, Command);
+            }, LinkTests.Command);
             Assert.IsType<UnexpectedCrcException>(status.error);
             Assert.Equal(1, status.peer.Requests);
 
-            var seqNo = Run(true, c => { }, (seq, cmd, n) => DeviceLink.TcpReply(seq + 1, true, cmd), Command);
+            var seqNo = Run(true, c => { }, (seq, cmd, n) => DeviceLink.TcpReply(seq + 1, true, cmd), LinkTests.Command);
             Assert.Equal(2u, Assert.IsType<UnexpectedSeqNoException>(seqNo.error).RecvSeqNo);
         }
 
@@ -65,7 +64,7 @@ namespace Ixvotor.Core.Communicate.Tests
             {
                 c.TimeoutRetransmissionRetry = 2;
                 c.ReceiveTimeout = TimeSpan.FromMilliseconds(200);
-            }, (seq, cmd, n) => null, Command);
+            }, (seq, cmd, n) => null, LinkTests.Command);
             Assert.IsType<TimeoutException>(silent.error);
             Assert.Equal(3, silent.peer.Requests);
             Assert.Equal(1, silent.peer.Connections);
@@ -74,9 +73,9 @@ namespace Ixvotor.Core.Communicate.Tests
             {
                 c.TimeoutRetransmissionRetry = 1;
                 c.TimeoutReconnect = true;
-            }, (seq, cmd, n) => n == 1 ? null : DeviceLink.TcpReply(seq, true, cmd), Command);
+            }, (seq, cmd, n) => n == 1 ? null : DeviceLink.TcpReply(seq, true, cmd), LinkTests.Command);
             Assert.Null(reconnect.error);
-            Assert.Equal(Command, reconnect.replies[0]);
+            Assert.Equal(LinkTests.Command, reconnect.replies[0]);
             Assert.Equal(2, reconnect.peer.Connections);
         }
 
@@ -99,7 +98,7 @@ namespace Ixvotor.Core.Communicate.Tests
         [Fact]
         public void UdpCrcErrorsAndTimeoutsKeepTheirCounts()
         {
-            var status = Run(false, c => c.CrcErrorResendCount = 2, (seq, cmd, n) => DeviceLink.UdpReply(seq, false, new byte[0], 0), Command);
+            var status = Run(false, c => c.CrcErrorResendCount = 2, (seq, cmd, n) => DeviceLink.UdpReply(seq, false, new byte[0], 0), LinkTests.Command);
             Assert.IsType<CrcErrorException>(status.error);
             Assert.Equal(2, status.peer.Requests);
 
@@ -108,16 +107,16 @@ namespace Ixvotor.Core.Communicate.Tests
             {
                 c.UDPCrcCheck = true;
                 c.CrcErrorResendCount = 3;
-            }, wrongCrc, Command);
+            }, wrongCrc, LinkTests.Command);
             Assert.IsType<CrcErrorException>(checkedCrc.error);
             Assert.Equal(3, checkedCrc.peer.Requests);
-            Assert.Equal(Command, Run(false, c => { }, wrongCrc, Command).replies[0]);
+            Assert.Equal(LinkTests.Command, Run(false, c => { }, wrongCrc, LinkTests.Command).replies[0]);
 
             var silent = Run(false, c =>
             {
                 c.TimeoutRetransmissionRetry = 3;
                 c.ReceiveTimeout = TimeSpan.FromMilliseconds(200);
-            }, (seq, cmd, n) => null, Command);
+            }, (seq, cmd, n) => null, LinkTests.Command);
             Assert.IsType<TimeoutException>(silent.error);
             Assert.Equal(3, silent.peer.Requests);
         }
