@@ -4,6 +4,7 @@
 // measurements.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Ixvotor.Core.Common;
 
 namespace DeviceStandIn
@@ -89,6 +90,19 @@ namespace DeviceStandIn
             frame.AddRange(reply);
             AddUInt16(frame, commandCrc);
             return frame.ToArray();
+        }
+
+        /// <summary>
+        /// Reads one request frame off a TCP stream: the 6-byte head, then the length it gives.
+        /// </summary>
+        public static byte[] ReadRequest(Stream stream)
+        {
+            var head = new byte[6];
+            stream.ReadExactly(head);
+            var frame = new byte[6 + (head[0] << 8 | head[1])];
+            head.CopyTo(frame, 0);
+            stream.ReadExactly(frame.AsSpan(6));
+            return frame;
         }
 
         /// <summary>

@@ -38,7 +38,7 @@ namespace DeviceStandIn
         /// Each loop has a thread of its own, as a board would, so that a caller blocking the
         /// thread pool never delays an answer.
         /// </summary>
-        private static void Run(Action loop)
+        public static void Run(Action loop)
         {
             new Thread(() =>
             {
@@ -71,12 +71,7 @@ namespace DeviceStandIn
             using var stream = client.GetStream();
             while (true)
             {
-                var head = new byte[6];
-                stream.ReadExactly(head);
-                var frame = new byte[6 + (head[0] << 8 | head[1])];
-                head.CopyTo(frame, 0);
-                stream.ReadExactly(frame.AsSpan(6));
-                var (seq, command, crcOk, _) = DeviceLink.ParseRequest(frame);
+                var (seq, command, crcOk, _) = DeviceLink.ParseRequest(DeviceLink.ReadRequest(stream));
                 var reply = crcOk ? link.Answer(command, seq) : Array.Empty<byte>();
                 stream.Write(DeviceLink.TcpReply(seq, crcOk, reply));
             }

@@ -31,29 +31,15 @@ namespace Ixvotor.Core.Communicate.Tests
                 _Listener = new TcpListener(IPAddress.Loopback, 0);
                 _Listener.Start();
                 Port = ((IPEndPoint)_Listener.LocalEndpoint).Port;
-                Run(ServeTcp);
+                DeviceServer.Run(ServeTcp);
             }
             else
             {
                 _Udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 _Udp.Bind(new IPEndPoint(IPAddress.Loopback, 0));
                 Port = ((IPEndPoint)_Udp.LocalEndPoint).Port;
-                Run(ServeUdp);
+                DeviceServer.Run(ServeUdp);
             }
-        }
-
-        private static void Run(Action loop)
-        {
-            new Thread(() =>
-            {
-                try
-                {
-                    loop();
-                }
-                catch (Exception)
-                {
-                }
-            }) { IsBackground = true }.Start();
         }
 
         private byte[] Answer(byte[] frame)
@@ -68,15 +54,12 @@ namespace Ixvotor.Core.Communicate.Tests
             {
                 var client = _Listener.AcceptTcpClient();
                 Interlocked.Increment(ref _Connections);
-                Run(() =>
+                DeviceServer.Run(() =>
                 {
                     using var stream = client.GetStream();
                     while (true)
                     {
-                        var frame = new byte[65536];
-                        stream.ReadExactly(frame, 0, 6);
-                        stream.ReadExactly(frame, 6, frame[0] << 8 | frame[1]);
-                        var reply = Answer(frame);
+                        var reply = Answer(DeviceLink.ReadRequest(stream));
                         if (reply != null)
                         {
                             stream.Write(reply);
