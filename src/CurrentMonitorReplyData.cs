@@ -81,11 +81,10 @@ namespace Ixvotor.Core.Communicate
             sb.AppendLine("DpsUnderVoltageAlarmCode=" + HexHelper.ToHexString(bytes));
             bytes = BitConverter.GetBytes(this.DpsOverCurAlarmCode).Reverse().ToArray();
             sb.AppendLine("DpsOverCurAlarmCode=" + HexHelper.ToHexString(bytes));
-            // The array fields are set only for type 1 replies, so calling this on a type 0 reply
-            // hits null arrays.
+            // The array fields are set only for type 1 replies, so a type 0 reply prints them empty.
             sb.AppendLine("DpsRanges=" + HexHelper.ToHexString(this.DpsRanges));
             sb.Append("DpsChannelVoltageAdc=");
-            foreach (var d in DpsChannelVoltageAdc)
+            foreach (var d in DpsChannelVoltageAdc ?? Array.Empty<ushort>())
             {
                 bytes = BitConverter.GetBytes(d).Reverse().ToArray();
                 sb.Append(HexHelper.ToHexString(bytes));
@@ -93,7 +92,7 @@ namespace Ixvotor.Core.Communicate
             sb.AppendLine();
 
             sb.Append("DpsChannelCurAdc=");
-            foreach (var d in DpsChannelCurAdc)
+            foreach (var d in DpsChannelCurAdc ?? Array.Empty<ushort>())
             {
                 bytes = BitConverter.GetBytes(d).Reverse().ToArray();
                 sb.Append(HexHelper.ToHexString(bytes));

@@ -29,8 +29,15 @@ namespace Ixvotor.Core.Communicate.Dump
         }
         public void Attach(ISocketDumper dumper)
         {
-            // A second dumper for the same slot replaces the first.
-            _DumperBySlotDictionary.AddOrUpdate(dumper.Slot, dumper, (k, o) => dumper);
+            // A second dumper for the same slot replaces the first, which is disposed.
+            _DumperBySlotDictionary.AddOrUpdate(dumper.Slot, dumper, (k, o) =>
+            {
+                if (o != dumper)
+                {
+                    o.Dispose();
+                }
+                return dumper;
+            });
         }
         public void StageChanged(CommunicateStage stage)
         {

@@ -45,9 +45,9 @@ namespace Ixvotor.Core.Communicate.Dump
                 _Count = data.ReadableBytes;
                 _Raw = ArrayPool<byte>.Shared.Rent(_Count);
 
-                // Reads from absolute index 0 without moving the reader index, so the buffer is
-                // left as the caller had it.
-                data.GetBytes(0, _Raw, 0, _Count);
+                // Reads the readable bytes without moving the reader index, so the buffer is left
+                // as the caller had it.
+                data.GetBytes(data.ReaderIndex, _Raw, 0, _Count);
             }
 
             /// <summary>

@@ -38,8 +38,8 @@ namespace Ixvotor.Core.Communicate.Dump
         private byte[] ReadFromByteBuffer(IByteBuffer buffer)
         {
             var data = new byte[buffer.ReadableBytes];
-            // Copies from index 0 without moving the reader index.
-            buffer.GetBytes(0, data);
+            // Copies the readable bytes without moving the reader index.
+            buffer.GetBytes(buffer.ReaderIndex, data);
 
             return data;
         }

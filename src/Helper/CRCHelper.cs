@@ -20,7 +20,7 @@ namespace Ixvotor.Core.Communicate.Helper
 
             for (int i = 0; i < data.ReadableBytes; i++)
             {
-                var b = (byte)(retval ^ data.GetByte(i));
+                var b = (byte)(retval ^ data.GetByte(data.ReaderIndex + i));
                 retval = (ushort)((retval >> 8) ^ Common.CRC.CRC_TABLE[b]);
             }
             return retval;

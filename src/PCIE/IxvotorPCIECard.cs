@@ -25,7 +25,7 @@ namespace Ixvotor.Core.Communicate.PCIE
             // Not implemented
             return true;
         }
-        public virtual bool SearchBoards(ref List<IxvotorTestBoard> boards, string err_msg)
+        public virtual bool SearchBoards(ref List<IxvotorTestBoard> boards, ref string err_msg)
         {
             // Not implemented
             return true;
@@ -35,7 +35,7 @@ namespace Ixvotor.Core.Communicate.PCIE
             // Not implemented
             return true;
         }
-        public virtual bool SendAndReadReplySync(List<IxvotorTestBoard> boards, byte[] cmd, List<byte[]> replys, string err_msg)
+        public virtual bool SendAndReadReplySync(List<IxvotorTestBoard> boards, byte[] cmd, List<byte[]> replys, ref string err_msg)
         {
             // Not implemented
             return true;

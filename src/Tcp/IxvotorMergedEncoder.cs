@@ -81,6 +81,7 @@ namespace Ixvotor.Core.Communicate.Tcp
                 case 1:
                     if (length >= 256)
                     {
+                        lenBuffer.Release();
                         throw new ArgumentException("length of object does not fit into one byte: " + length);
                     }
                     lenBuffer = lenBuffer.WriteByte((byte)length);
@@ -88,6 +89,7 @@ namespace Ixvotor.Core.Communicate.Tcp
                 case 2:
                     if (length >= 65536)
                     {
+                        lenBuffer.Release();
                         throw new ArgumentException("length of object does not fit into a short integer: " + length);
                     }
                     lenBuffer = this.byteOrder == BigEndian ? lenBuffer.WriteShort((short)length) : lenBuffer.WriteShortLE((short)length);
@@ -95,6 +97,7 @@ namespace Ixvotor.Core.Communicate.Tcp
                 case 3:
                     if (length >= 16777216)
                     {
+                        lenBuffer.Release();
                         throw new ArgumentException("length of object does not fit into a medium integer: " + length);
                     }
                     lenBuffer = this.byteOrder == BigEndian ? lenBuffer.WriteMedium(length) : lenBuffer.WriteMediumLE(length);

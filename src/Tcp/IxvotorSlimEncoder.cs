@@ -38,12 +38,12 @@ namespace Ixvotor.Core.Communicate.Tcp
             // computed over an empty buffer.
             var calculatedCRC16Bytes = BitConverter.GetBytes(CRCHelper.CRC16_CCITT_V1(message));
 
-            var lenBuffer = context.Allocator.Buffer(length + lengthAdjustment);
-
             if (length >= 65536)
             {
                 throw new ArgumentException("length of object does not fit into a short integer: " + length);
             }
+
+            var lenBuffer = context.Allocator.Buffer(length + lengthAdjustment);
             lenBuffer = lenBuffer.WriteShort((short)length);
 
             // Append SeqNo

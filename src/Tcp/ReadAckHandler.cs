@@ -59,16 +59,15 @@ namespace Ixvotor.Core.Communicate.Tcp
 
         /// <summary>
         /// The caller must release the returned buffer. A queued exception is rethrown here. If
-        /// nothing is queued when the wait ends, a TimeoutException is thrown.
+        /// the wait times out, a TimeoutException is thrown.
         /// </summary>
         public IByteBuffer Receive(TimeSpan timeout = default)
         {
             TimeSpan timeLimit = timeout <= TimeSpan.Zero ? this.defaultReadTimeout : timeout;
 
             //阻塞指定超时时间，在收到通知或超时自动恢复
-            this.semaphore.Wait(timeLimit);
-
-            if (this.queue.TryDequeue(out object obj))
+            // A frame queued after the wait timed out keeps its count for the next Receive.
+            if (this.semaphore.Wait(timeLimit) && this.queue.TryDequeue(out object obj))
             {
                 if (obj is IByteBuffer byteBuffer)
                 {

@@ -452,12 +452,12 @@ namespace Ixvotor.Core.Communicate.Tcp
         }
 
         /// <summary>
-        /// Does nothing unless readyToSend is set. The channel is closed before its event loop is
-        /// shut down, and the handler is disposed last.
+        /// Does nothing unless readyToSend is set or a failed connect left its event loop. The
+        /// channel is closed before its event loop is shut down, and the handler is disposed last.
         /// </summary>
         private async Task InternalReleaseAsync()
         {
-            if (!this.readyToSend)
+            if (!this.readyToSend && this.workerGroup == null)
             {
                 return;
             }
@@ -483,8 +483,8 @@ namespace Ixvotor.Core.Communicate.Tcp
         }
         public void Dispose()
         {
-            // Blocks until the release finishes.
-            this.InternalReleaseAsync().Wait();
+            // Blocks until the release finishes, on the thread pool as Disconnect does.
+            Task.Run(() => this.InternalReleaseAsync()).Wait();
         }
 
         public override string ToString() => $"TCP: {Name}, {ServerIP}:{ServerPort}";

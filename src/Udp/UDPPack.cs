@@ -87,8 +87,9 @@ namespace Ixvotor.Core.Communicate.Udp
             var timeInMilSec = (ulong)(timeout.TotalMilliseconds * 1000 * Stopwatch.Frequency / 1000000);
             do
             {
-                // TryTake with timeout
-                if (queue.TryTake(out var pack, timeout))
+                // TryTake with the time that is left
+                var left = timeout - Stopwatch.GetElapsedTime(start);
+                if (left > TimeSpan.Zero && queue.TryTake(out var pack, left))
                 {
                     if (pack.SeqNo >= expectSeqNo)
                     {

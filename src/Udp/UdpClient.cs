@@ -428,7 +428,7 @@ namespace Ixvotor.Core.Communicate.Udp
 
         public void Dispose()
         {
-            InternalReleaseAsync().Wait();
+            Task.Run(() => InternalReleaseAsync()).Wait();
         }
 
         public override string ToString()

@@ -34,9 +34,8 @@ namespace Ixvotor.Core.Communicate.Udp
         /// </summary>
         public static byte[] ReadBytes(IByteBuffer byteBuffer, int length)
         {
-            var bytesBuffer = byteBuffer.ReadBytes(length);
-            var readBytes = new byte[bytesBuffer.ReadableBytes];
-            bytesBuffer.GetBytes(0, readBytes);
+            var readBytes = new byte[length];
+            byteBuffer.ReadBytes(readBytes);
             return readBytes;
         }
 

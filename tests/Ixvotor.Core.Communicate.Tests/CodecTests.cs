@@ -24,6 +24,20 @@ namespace Ixvotor.Core.Communicate.Tests
             var check = Encoding.ASCII.GetBytes("123456789");
             Assert.Equal(0x2189, CRCHelper.CRC16_CCITT_V1(Unpooled.WrappedBuffer(check)));
             Assert.Equal(new byte[] { 0x21, 0x89 }, UdpCoder.CalcCRC(check));
+
+            var afterHeader = Unpooled.WrappedBuffer(new byte[] { 0xFF }.Concat(check).ToArray());
+            afterHeader.ReadByte();
+            Assert.Equal(0x2189, CRCHelper.CRC16_CCITT_V1(afterHeader));
+        }
+
+        [Fact]
+        public void ReadingTheSequenceNumberLeavesNoPooledBuffer()
+        {
+            var pool = new PooledByteBufferAllocator(false, 1, 0, 8192, 11, 0, 0, 0);
+            var frame = pool.Buffer(4).WriteInt(7);
+            Assert.Equal(7u, frame.ReadSeqNo());
+            frame.Release();
+            Assert.Equal(0, pool.Metric.HeapArenas()[0].NumActiveAllocations);
         }
 
         public static IEnumerable<object[]> Encoders()
@@ -74,6 +88,7 @@ namespace Ixvotor.Core.Communicate.Tests
             Assert.Equal(0, plain.ReplyType);
             Assert.Equal(5, plain.OrgSeqNumber);
             Assert.Equal(new byte[] { 0xAA, 0xBB }, plain.OrgData);
+            Assert.EndsWith("DpsChannelCurAdc=" + Environment.NewLine, plain.ToString());
 
             var block = new List<byte> { 0, 1, 0, 4, 0, 5, 0xAA, 0xBB, 0, 70, 0, 9, 0, 1, 0, 2, 0, 3 };
             block.AddRange(Enumerable.Range(1, 12).Select(i => (byte)i));

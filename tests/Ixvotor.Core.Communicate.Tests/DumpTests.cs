@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using DeviceStandIn;
+using DotNetty.Buffers;
 using Ixvotor.Core.Communicate.Dump;
 using Ixvotor.Core.Communicate.Tcp;
 using Ixvotor.Core.Communicate.Udp;
@@ -66,6 +67,11 @@ namespace Ixvotor.Core.Communicate.Tests
             client.Connect();
             client.Send(LinkTests.Command);
             Assert.Equal(new[] { LinkTests.Command, LinkTests.Command }, dumper.ReadCache());
+
+            var afterHeader = Unpooled.WrappedBuffer(new byte[] { 0, 2, 7, 8 });
+            afterHeader.SkipBytes(2);
+            dumper.LogSend(afterHeader);
+            Assert.Equal(new byte[] { 7, 8 }, dumper.ReadCache().Last.Value);
         }
 
         [Fact]

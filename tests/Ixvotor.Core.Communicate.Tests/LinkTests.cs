@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
 using System.Threading;
 using DeviceStandIn;
 using Ixvotor.Core.Communicate.PCIE;
@@ -56,6 +59,41 @@ namespace Ixvotor.Core.Communicate.Tests
             client.Disconnect();
             Assert.False(client.IsConnected);
             Assert.True(inactive.Wait(TimeSpan.FromSeconds(5)));
+        }
+
+        [Fact]
+        public void LinksLetGoOfTheirEventLoops()
+        {
+            var closed = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            var config = Config(((IPEndPoint)closed.LocalEndpoint).Port);
+            closed.Stop();
+            config.SlotNo = 7;
+            var failed = new TCPClient(config);
+            failed.Connect();
+            Assert.False(failed.IsConnected);
+            Assert.True(SpinWait.SpinUntil(() => !Directory.GetDirectories("/proc/self/task")
+                .Any(t => File.ReadAllText(t + "/comm").StartsWith("Slot-7")), TimeSpan.FromSeconds(5)));
+
+            // A caller's context that never runs posted work, as on a UI thread blocked in Dispose.
+            foreach (ICommunicate client in new ICommunicate[] { new TCPClient(Config(_Device.TcpPort)), new UdpClient(Config(_Device.UdpPort)) })
+            {
+                client.Connect();
+                var disposing = new Thread(() =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+                    client.Dispose();
+                }) { IsBackground = true };
+                disposing.Start();
+                Assert.True(disposing.Join(TimeSpan.FromSeconds(10)), client.ToString());
+            }
+        }
+
+        private sealed class BlockedContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+            }
         }
 
         [Fact]
