@@ -135,8 +135,7 @@ namespace Ixvotor.Core.Communicate
             try
             {
                 replyData = this._Communicate.Send(queryCmd);
-                var replyDataLen = replyData.Length;
-                if (replyDataLen == 1 && replyData[0] == 0)
+                if (replyData.Length == 1 && replyData[0] == 0)
                 {
                     _IsNewProtocolMode = false;
                     logger.Info(

@@ -154,7 +154,7 @@ namespace Ixvotor.Core.Communicate.Dump
 
         private static string BuildDisplayName(CommunicateStage stage)
         {
-            var display = stage switch
+            return stage switch
             {
                 CommunicateStage.Connect => "Init",
                 CommunicateStage.Prepare => "Prep",
@@ -166,13 +166,10 @@ namespace Ixvotor.Core.Communicate.Dump
                 CommunicateStage.LoadData => "DATA",
                 _ => stage.ToString(),
             };
-
-            return display;
         }
         private static string BuildDisplayName(CommunicateLoopSubStage stage)
         {
-            var display = stage.ToString();
-            return display;
+            return stage.ToString();
         }
 
         public void LogSend(object data)

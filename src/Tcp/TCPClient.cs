@@ -117,8 +117,7 @@ namespace Ixvotor.Core.Communicate.Tcp
 
                 logger.Info("TCP {0} client is connecting to remote: {1}, local: {2}", SlotNo, this.remoteAddress, this.localAddress);
 
-                var tmpClientChannel = await bootstrap.ConnectAsync(this.remoteAddress, this.localAddress);
-                this.clientChannel = tmpClientChannel;
+                this.clientChannel = await bootstrap.ConnectAsync(this.remoteAddress, this.localAddress);
                 // Added after connecting, at the tail, so it receives frames the decoders have
                 // already split.
                 this.clientChannel.Pipeline.AddLast(Name, this.readAckHandler);
@@ -376,32 +375,30 @@ namespace Ixvotor.Core.Communicate.Tcp
                     logger.Trace($"Remote={this.remoteAddress}, SndMsgLength={data.Length}, SendMsg={HexHelper.ByteToHexStr(data, true)}");
                 }
 
-                var rcvBytesBuf = this.readAckHandler.Receive(timeout);
-
-                rcvBuf = rcvBytesBuf;
+                rcvBuf = this.readAckHandler.Receive(timeout);
 
                 // Reply layout: 4-byte sequence number, 2-byte length (skipped), 2-byte status,
                 // payload, then 2 trailing bytes that are not returned. Example: a 20-byte frame
                 // gives 20-4-2-2-2 = 10 payload bytes.
-                if (rcvBytesBuf.ReadableBytes < 8)
+                if (rcvBuf.ReadableBytes < 8)
                 {
                     throw new System.IO.InvalidDataException("Invalid data received.");
                 }
 
-                var rcvSerialNo = rcvBytesBuf.ReadUnsignedInt(); // 接收到的序列号
+                var rcvSerialNo = rcvBuf.ReadUnsignedInt(); // 接收到的序列号
                 if (rcvSerialNo != this.seqNo)
                 {
-                    byte[] rxBytes = new byte[rcvBytesBuf.ReadableBytes];
-                    rcvBytesBuf.ReadBytes(rxBytes, 0, rxBytes.Length);
+                    byte[] rxBytes = new byte[rcvBuf.ReadableBytes];
+                    rcvBuf.ReadBytes(rxBytes, 0, rxBytes.Length);
 
                     throw new UnexpectedSeqNoException(SlotNo, seqNo, rcvSerialNo, data, rxBytes);
                 }
 
                 //跳过长度
-                rcvBytesBuf.SkipBytes(2);
+                rcvBuf.SkipBytes(2);
 
                 var rcvCrcValueBuffArray = new byte[2];
-                rcvBytesBuf.ReadBytes(rcvCrcValueBuffArray, 0, 2); //读校验值
+                rcvBuf.ReadBytes(rcvCrcValueBuffArray, 0, 2); //读校验值
 
                 // Status 01 01 means success. FF FF is a CRC error, which the caller retries. Any
                 // other value throws UnexpectedCrcException, which is not retried.
@@ -415,8 +412,8 @@ namespace Ixvotor.Core.Communicate.Tcp
                     return (SendRecvState.CrcError, null);
                 }
 
-                var retData = new byte[rcvBytesBuf.ReadableBytes - 2];
-                rcvBytesBuf.ReadBytes(retData, 0, retData.Length); //读取数据
+                var retData = new byte[rcvBuf.ReadableBytes - 2];
+                rcvBuf.ReadBytes(retData, 0, retData.Length); //读取数据
                 if (logger.IsTraceEnabled)
                 {
                     logger.Trace($"Remote={this.remoteAddress}, RcvMsgLength={retData.Length}, RcvMsg={HexHelper.ByteToHexStr(retData, true)}");

@@ -99,7 +99,7 @@ namespace Ixvotor.Core.Communicate.Udp
         {
             // Sequence numbers restart on each Connect, so the first command after it uses 1.
             seqNo = 0;
-            Connnect(channel => { var pipeline = channel.Pipeline; });
+            Connnect(channel => { });
         }
 
         public void Connnect(Action<IChannel> childHandlerSetupAction)
@@ -136,8 +136,7 @@ namespace Ixvotor.Core.Communicate.Udp
 
                 bootstrap.LocalAddress(localEndPoint).RemoteAddress(remoteAddress);
 
-                var boundChannel = await bootstrap.BindAsync(localEndPoint);
-                clientChannel = boundChannel;
+                clientChannel = await bootstrap.BindAsync(localEndPoint);
                 // The ack handler is added after binding, under the client's Name.
                 clientChannel.Pipeline.AddLast(Name, readAckHandler);
 
@@ -349,7 +348,7 @@ namespace Ixvotor.Core.Communicate.Udp
             {
                 var sendMsg = new DatagramPacket(UdpCoder.Encode(sendPack.Content, sendPack.SeqNo, sendPack.Crc), remoteAddress);
                 //发送消息
-                var sendAsync = clientChannel.WriteAndFlushAsync(sendMsg);
+                clientChannel.WriteAndFlushAsync(sendMsg);
 
                 if (sendPack.IsResend)
                 {
