@@ -76,7 +76,7 @@ namespace Ixvotor.Core.Communicate
                             // Each line must hold exactly two space-separated hex bytes; lines
                             // that fail to parse or have another length are dropped silently.
                             var header = HexHelper.HexStrToBytes(line?.Trim(), " ");
-                            if (header.Length == 2)
+                            if (header.Length == COMMAND_HEADER_LENGTH)
                             {
                                 headers.Add(header);
                             }

@@ -51,7 +51,7 @@ namespace Ixvotor.Core.Communicate.Udp
                 // The length is peeked without being consumed, so a truncated datagram is dropped
                 // with the buffer untouched. The whole frame is the payload length plus the four
                 // length bytes.
-                var payloadLength = UdpCoder.GetLength(buf, 0, ByteOrder.LittleEndian);
+                var payloadLength = UdpCoder.GetLength(buf, UdpCoder.LENGTH_FIELD_OFFSET, ByteOrder.LittleEndian);
                 if (buf.ReadableBytes < payloadLength + 4)
                 {
                     return;
@@ -60,10 +60,10 @@ namespace Ixvotor.Core.Communicate.Udp
                 payloadLength = UdpCoder.ReadLength(buf, ByteOrder.LittleEndian);
                 var pack = new UDPPack()
                 {
-                    SeqNo = UdpCoder.ReadSeqNo(buf, byteOrder, 4),
-                    Header = UdpCoder.ReadBytes(buf, 4),
-                    Content = UdpCoder.ReadBytes(buf, payloadLength - 4 - 2),
-                    Crc = UdpCoder.ReadBytes(buf, 2),
+                    SeqNo = UdpCoder.ReadSeqNo(buf, byteOrder, UdpCoder.SEQUENCE_FIELD_LENGTH),
+                    Header = UdpCoder.ReadBytes(buf, UdpCoder.HEADER_FIELD_LENGTH),
+                    Content = UdpCoder.ReadBytes(buf, payloadLength - UdpCoder.HEADER_FIELD_LENGTH - UdpCoder.CRC_FIELD_LENGTH),
+                    Crc = UdpCoder.ReadBytes(buf, UdpCoder.CRC_FIELD_LENGTH),
                 };
                 // The queue is unbounded, so TryAdd always succeeds here.
                 queue.TryAdd(pack);
