@@ -61,7 +61,7 @@ namespace Ixvotor.Core.Communicate.PCIE
         {
             return false;
         }
-        private bool ReadMem(int reg_offset, ref byte[] mem_data)
+        private bool ReadMem(int mem_offset, ref byte[] mem_data)
         {
             return false;
         }

@@ -126,14 +126,14 @@ namespace Ixvotor.Core.Communicate.Tcp
             }
 
             // Append SeqNo
-            var seqNoLongBytes = BitConverter.GetBytes(SeqNo);
+            var seqNoBytes = BitConverter.GetBytes(SeqNo);
             // BitConverter uses host order, so on a little-endian host the reversal gives
             // big-endian. For example, SeqNo 1 is sent as 00 00 00 01.
             if (this.byteOrder == BigEndian)
             {
-                Array.Reverse(seqNoLongBytes);
+                Array.Reverse(seqNoBytes);
             }
-            output.Add(context.Allocator.Buffer(sizeof(uint)).WriteBytes(seqNoLongBytes));
+            output.Add(context.Allocator.Buffer(sizeof(uint)).WriteBytes(seqNoBytes));
 
             // Append message
             // 不需要为了 header 修改 Message

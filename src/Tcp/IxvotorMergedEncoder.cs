@@ -113,12 +113,12 @@ namespace Ixvotor.Core.Communicate.Tcp
             }
 
             // Append SeqNo
-            var seqNoLongBytes = BitConverter.GetBytes(SeqNo);
+            var seqNoBytes = BitConverter.GetBytes(SeqNo);
             if (this.byteOrder == BigEndian)
             {
-                Array.Reverse(seqNoLongBytes);
+                Array.Reverse(seqNoBytes);
             }
-            lenBuffer.WriteBytes(seqNoLongBytes);
+            lenBuffer.WriteBytes(seqNoBytes);
 
             // Append message
             lenBuffer.WriteBytes(message);

@@ -47,10 +47,10 @@ namespace Ixvotor.Core.Communicate.Tcp
             lenBuffer = lenBuffer.WriteShort((short)length);
 
             // Append SeqNo
-            var seqNoLongBytes = BitConverter.GetBytes(SeqNo);
+            var seqNoBytes = BitConverter.GetBytes(SeqNo);
             // Reversing unconditionally gives big-endian on a little-endian host.
-            Array.Reverse(seqNoLongBytes);
-            lenBuffer.WriteBytes(seqNoLongBytes);
+            Array.Reverse(seqNoBytes);
+            lenBuffer.WriteBytes(seqNoBytes);
 
             // Append message
             lenBuffer.WriteBytes(message);

@@ -84,7 +84,7 @@ namespace Ixvotor.Core.Communicate.Udp
             long start = Stopwatch.GetTimestamp();
             // Converts the timeout to Stopwatch ticks. For example, 1000 ms at a frequency of
             // 10,000,000 gives 10,000,000 ticks.
-            var timeInMilSec = (ulong)(timeout.TotalMilliseconds * 1000 * Stopwatch.Frequency / 1000000);
+            var timeoutTicks = (ulong)(timeout.TotalMilliseconds * 1000 * Stopwatch.Frequency / 1000000);
             do
             {
                 // TryTake with the time that is left
@@ -96,7 +96,7 @@ namespace Ixvotor.Core.Communicate.Udp
                         return pack;
                     }
                 }
-            } while ((ulong)(Stopwatch.GetTimestamp() - start) < timeInMilSec);
+            } while ((ulong)(Stopwatch.GetTimestamp() - start) < timeoutTicks);
 
             throw new TimeoutException("ReceiveAsync timed out");
         }

@@ -335,11 +335,11 @@ namespace Ixvotor.Core.Communicate.Udp
         /// The reply header must hold 0x01 at startIndex and startIndex+1. It is called with 2, so
         /// header bytes 2 and 3 are checked.
         /// </summary>
-        private bool IsCrcValid(byte[] crc, int startIndex)
+        private bool IsCrcValid(byte[] header, int startIndex)
         {
-            return crc.Length >= CRC_FIELD_LENGTH
-                           && crc[startIndex] == 0x01
-                           && crc[startIndex+1] == 0x01;
+            return header.Length >= CRC_FIELD_LENGTH
+                           && header[startIndex] == 0x01
+                           && header[startIndex+1] == 0x01;
         }
 
         private (ReceiveState state, byte[] response) InternalSendAndRecv(SendPack sendPack)

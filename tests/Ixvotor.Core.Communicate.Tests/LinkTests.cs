@@ -13,7 +13,7 @@ using Xunit;
 namespace Ixvotor.Core.Communicate.Tests
 {
     /// <summary>
-    /// Each link job against the stand-in device.
+    /// Each link against the stand-in device.
     /// </summary>
     public class LinkTests : IDisposable
     {
